@@ -121,16 +121,4 @@ namespace WaypointNavigator
             return p;
         }
     }
-
-    /// <summary>
-    /// Per-vessel selection state for choosing a plan file, plan and waypoint.
-    /// </summary>
-    public sealed class VesselPlanSelection
-    {
-        public int PlanIndex;
-        public int WaypointIndex;
-        public string FileName="FlightPlans.cfg";
-        public string Status="Ready";
-        public System.Collections.Generic.List<Plan> Plans=new System.Collections.Generic.List<Plan>();
-    }
 }
