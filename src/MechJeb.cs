@@ -81,7 +81,9 @@ namespace WaypointNavigator
             Call(controller,"EnableHeadingHold");Set(controller,"HeadingHoldEnabled",false);
             Set(controller,"RollTarget",0.0);lastRollTarget=0.0;
             if(!OwnsRoll())throw new InvalidOperationException("MechJeb native roll control unavailable");
-            YawBridgeActive=false;
+            // A MechJeb build whose IL digests are not the verified ones flies on without the yaw
+            // bridge.
+            try{MechJebYawBridge.Attach(controller,OwnsRoll);YawBridgeActive=true;}catch(UnsupportedYawBridgeException){YawBridgeActive=false;}
             }catch{Release();throw;}
         }
         /// <summary>
