@@ -54,6 +54,8 @@ public class HostTests {
         return output.Substring(last);
     }
 
+    const string Hop = "WayPoint\n{\nname = A\nlat = 0\nlon = -74\nalt = 500\n}\n";
+
     const string Title = "=== Waypoint Navigator (Press F8 to hide/show)";
 
     static string Plan(string name, string planet, string waypoints) {
@@ -73,9 +75,8 @@ public class HostTests {
 
     [Fact]
     public void ThePlansSelectorListsCfgFilesAndReportsEachLoad() {
-        string hop = "WayPoint\n{\nname = A\nlat = 0\nlon = -74\nalt = 500\n}\n";
-        string root = Root("FlightPlans.cfg", Plan("Hop", "Kerbin", hop),
-            "extra.CFG", Plan("Bad", "Kerbin", "") + Plan("Good", "Kerbin", hop),
+        string root = Root("FlightPlans.cfg", Plan("Hop", "Kerbin", Hop),
+            "extra.CFG", Plan("Bad", "Kerbin", "") + Plan("Good", "Kerbin", Hop),
             "broken.cfg", "FlightPlan\n{\n", "notes.txt", "");
         var host = Enter(root);
         string window = Window(host, "click Plans");
@@ -103,8 +104,7 @@ public class HostTests {
 
     [Fact]
     public void NavOnIsRefusedWithItsReason() {
-        string hop = "WayPoint\n{\nname = A\nlat = 0\nlon = -74\nalt = 500\n}\n";
-        var host = Enter(Root("FlightPlans.cfg", Plan("Mun Hop", "Mun", hop) + Plan("Hop", "Kerbin", hop), "empty.cfg", ""));
+        var host = Enter(Root("FlightPlans.cfg", Plan("Mun Hop", "Mun", Hop) + Plan("Hop", "Kerbin", Hop), "empty.cfg", ""));
         var first = host.Aircraft[0];
         Assert.Contains("Wrong celestial body", Window(host, "click NAV on"));
         Run(host, "click Plans", "click Hop");
