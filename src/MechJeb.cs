@@ -11,7 +11,7 @@ namespace WaypointNavigator
     public sealed class MechJebAdapter
     {
         private object controller, core;
-        private bool acquired,priorHeading,priorRoll;
+        private bool acquired,acquiring,priorHeading,priorRoll;
         private double priorRollTarget,lastRollTarget;
         public bool YawBridgeActive{get;private set;}
         /// <summary>
@@ -73,8 +73,8 @@ namespace WaypointNavigator
             priorRoll=(bool)Get(controller,"RollHoldEnabled");
             priorRollTarget=(double)Get(controller,"RollTarget");
             // Set before any writes, so the catch below can call Release and restore the saved
-            // state.
-            acquired=true;
+            // state. acquiring stays set until the acquisition has succeeded.
+            acquired=acquiring=true;
             try{
             // EnableHeadingHold's side effects are kept while heading hold itself is cleared.
             // OwnsRoll then requires roll hold to be on.
@@ -84,6 +84,7 @@ namespace WaypointNavigator
             // A MechJeb build whose IL digests are not the verified ones flies on without the yaw
             // bridge.
             try{MechJebYawBridge.Attach(controller,OwnsRoll);YawBridgeActive=true;}catch(UnsupportedYawBridgeException){YawBridgeActive=false;}
+            acquiring=false;
             }catch{Release();throw;}
         }
         /// <summary>
@@ -118,8 +119,9 @@ namespace WaypointNavigator
             if(!acquired)return;
             acquired=false;
             // If another party changed the mode since the last write, their settings are left
-            // alone.
-            if((bool)Get(controller,"HeadingHoldEnabled") || !(bool)Get(controller,"RollHoldEnabled") || Math.Abs((double)Get(controller,"RollTarget")-lastRollTarget)>=1e-3)return;
+            // alone. A failed Acquire is NAV's own partial write, so the saved state is restored.
+            if(!acquiring&&((bool)Get(controller,"HeadingHoldEnabled") || !(bool)Get(controller,"RollHoldEnabled") || Math.Abs((double)Get(controller,"RollTarget")-lastRollTarget)>=1e-3))return;
+            acquiring=false;
             if(!restoreHorizontalControl)
             {
                 Set(controller,"HeadingHoldEnabled",false);Set(controller,"RollHoldEnabled",false);

@@ -6,7 +6,7 @@ namespace WaypointNavigator {
 /// </summary>
 public sealed class NavSasSession {
  public const double BankThresholdDegrees=5d,SasOffDelaySeconds=3d,SasOnDelaySeconds=5d;
- Func<bool> read;Action<bool> write;bool expectedSas,externalOverride,initialized,internalFailure,turning;
+ Func<bool> read;Action<bool> write;bool expectedSas,externalOverride,initialized,internalFailure,turning,turnedOff;
  double sasOffCountdown;double sasOffCompensation,recoverySeconds,recoveryCompensation,lastActualBank,lastCommandedBank;
  public string Status{get{ return expectedSas?"NAV engaged — SAS stabilizing":(turning?"NAV engaged — SAS off (turning)":"NAV engaged — SAS recovery");}}
  public Action<string> Log=_ignored=>{};
@@ -15,12 +15,12 @@ public sealed class NavSasSession {
  /// internalFailure stays true if write or verification throws, so Check fails and End restores
  /// SAS.
  /// </summary>
- void Transition(bool enabled,double actual,double commanded){internalFailure=true;expectedSas=enabled;write(enabled);if(read()!=enabled)throw new InvalidOperationException("SAS write verification failed");internalFailure=false;Log("SAS "+(enabled?"ON":"OFF")+" actualBank="+actual+" commandedBank="+commanded);}
+ void Transition(bool enabled,double actual,double commanded){internalFailure=true;expectedSas=enabled;turnedOff=!enabled;write(enabled);if(read()!=enabled)throw new InvalidOperationException("SAS write verification failed");internalFailure=false;Log("SAS "+(enabled?"ON":"OFF")+" actualBank="+actual+" commandedBank="+commanded);}
  public void Begin(Func<bool> readSas,Action<bool> writeSas,double initialActualBank)
  {
   if(initialized)throw new InvalidOperationException("SAS session already active");
   if(readSas==null||writeSas==null)throw new ArgumentNullException();
-  lastActualBank=initialActualBank;lastCommandedBank=0;expectedSas=readSas();read=readSas;write=writeSas;initialized=true;externalOverride=false;internalFailure=false;ResetRecovery();ResetShutdown();
+  lastActualBank=initialActualBank;lastCommandedBank=0;expectedSas=readSas();read=readSas;write=writeSas;initialized=true;externalOverride=false;internalFailure=false;turnedOff=false;ResetRecovery();ResetShutdown();
   if(!Finite(initialActualBank))throw new InvalidOperationException("Invalid actual bank");turning=Math.Abs(initialActualBank)>BankThresholdDegrees;
  }
  public void Check()
@@ -70,7 +70,7 @@ public sealed class NavSasSession {
  {
   // Delegates are captured before being cleared. SAS needs restoring if the session turned it off
   // or a transition failed.
-  var target=write;var readTarget=read;bool disable=!expectedSas||internalFailure;
+  var target=write;var readTarget=read;bool disable=turnedOff||internalFailure;
   bool released=externalOverride;
   // A final override check runs before teardown, unless the vessel is gone or a failure is already
   // known.
@@ -80,7 +80,7 @@ public sealed class NavSasSession {
    // Horizontal control is restored only when the pilot did not override.
    try{release(!released);}finally
    {
-    // SAS comes back on only when this session had it off. The write is verified by reading it
+    // SAS comes back on only when this session turned it off. The write is verified by reading it
     // back.
     if(vesselValid&&target!=null&&!released&&disable){target(true);if(!readTarget())throw new InvalidOperationException("SAS restoration verification failed");Log("SAS ON (cleanup) actualBank="+lastActualBank+" commandedBank="+lastCommandedBank);}
    }

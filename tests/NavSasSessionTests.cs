@@ -33,4 +33,14 @@ public class NavSasSessionTests {
         Assert.False(restore);
         Assert.False(sas);
     }
+
+    [Fact]
+    public void SasThePilotHadOffStaysOffWhenNavStopsBeforeAnyTurn() {
+        sas = false;
+        var session = new NavSasSession();
+        session.Begin(() => sas, on => sas = on, 0);
+        session.Update(0, 0, 0.02);
+        session.End(r => { });
+        Assert.False(sas);
+    }
 }
