@@ -7,7 +7,7 @@ namespace WaypointNavigator {
 public sealed class NavSasSession {
  public const double BankThresholdDegrees=5d,SasOffDelaySeconds=3d,SasOnDelaySeconds=5d;
  Func<bool> read;Action<bool> write;bool expectedSas,externalOverride,initialized,internalFailure,turning,turnedOff;
- double sasOffCountdown;double sasOffCompensation,recoverySeconds,recoveryCompensation,lastActualBank,lastCommandedBank;
+ double sasOffSeconds;double sasOffCompensation,recoverySeconds,recoveryCompensation,lastActualBank,lastCommandedBank;
  public string Status{get{ return expectedSas?"NAV engaged — SAS stabilizing":(turning?"NAV engaged — SAS off (turning)":"NAV engaged — SAS recovery");}}
  public Action<string> Log=_ignored=>{};
  static bool Finite(double value){return !(double.IsNaN(value)||double.IsInfinity(value));}
@@ -47,8 +47,8 @@ public sealed class NavSasSession {
    {
     // Compensated summation keeps small timesteps from drifting. For example, 150 steps of 0.02 s
     // reach 3 s.
-    double addition=dt-sasOffCompensation,next=sasOffCountdown+addition;sasOffCompensation=(next-sasOffCountdown)-addition;sasOffCountdown=next;
-    if(sasOffCountdown>=SasOffDelaySeconds){Transition(false,actualBank,commandedBank);ResetShutdown();return;}
+    double addition=dt-sasOffCompensation,next=sasOffSeconds+addition;sasOffCompensation=(next-sasOffSeconds)-addition;sasOffSeconds=next;
+    if(sasOffSeconds>=SasOffDelaySeconds){Transition(false,actualBank,commandedBank);ResetShutdown();return;}
    }
    else{ResetShutdown();return;}
   }
@@ -64,7 +64,7 @@ public sealed class NavSasSession {
    else ResetRecovery();
   }
  }
- void ResetShutdown(){sasOffCountdown=0;sasOffCompensation=0;}
+ void ResetShutdown(){sasOffSeconds=0;sasOffCompensation=0;}
  public void ResetRecovery(){recoverySeconds=0;recoveryCompensation=0;}
  public void End(Action<bool> release,bool vesselValid=true)
  {
