@@ -14,7 +14,7 @@ namespace WaypointNavigator
         public static List<Plan> Load(string path,out string warning)
         {
             warning="";
-            var r=new List<Plan>();
+            var plans=new List<Plan>();
             // A missing file is an error for the caller. Problems inside individual plans only add
             // to the warning.
             if(!File.Exists(path))throw new IOException("File not found: "+path);
@@ -22,13 +22,13 @@ namespace WaypointNavigator
             if(root==null)throw new FormatException("Cannot parse configuration");
             // Plans that fail to parse are left out and described in the warning, so one bad plan
             // does not reject the whole file.
-            Walk(root,r,ref warning);
-            return r;
+            Walk(root,plans,ref warning);
+            return plans;
         }
         private static double Number(ConfigNode n,string key)
         {
             double v;
-            const System.Globalization.NumberStyles real=System.Globalization.NumberStyles.Float|System.Globalization.NumberStyles.AllowLeadingWhite|System.Globalization.NumberStyles.AllowTrailingWhite;
+            const NumberStyles real=NumberStyles.Float|NumberStyles.AllowLeadingWhite|NumberStyles.AllowTrailingWhite;
             // A missing key makes GetValue return null, which TryParse rejects. NaN and infinities
             // are rejected too, so every coordinate is finite.
             if(!double.TryParse(n.GetValue(key),real,CultureInfo.InvariantCulture,out v)||double.IsNaN(v)||double.IsInfinity(v))throw new FormatException("Invalid "+key);
